@@ -1,0 +1,1 @@
+# Stand-in for the companion app's boot.py.
