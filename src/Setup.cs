@@ -33,12 +33,12 @@ internal static class Setup
         try
         {
             string source = File.ReadAllText(Path.Combine(target, "app", "updates.py"));
-            Match item = Regex.Match(
+            Match match = Regex.Match(
                 source,
                 "^VERSION='([0-9]+[.][0-9]+[.][0-9]+)'",
                 RegexOptions.Multiline);
-            if (item.Success)
-                return new Version(item.Groups[1].Value + ".0");
+            if (match.Success)
+                return new Version(match.Groups[1].Value + ".0");
         }
         catch (Exception)
         {
@@ -50,8 +50,8 @@ internal static class Setup
     static void Extract(string target)
     {
         string root = Path.GetFullPath(target);
-        string separator = root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        Directory.CreateDirectory(separator);
+        string rootPrefix = root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        Directory.CreateDirectory(rootPrefix);
         using (Stream raw = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
         {
             if (raw == null) throw new InvalidOperationException("Installationspaket fehlt.");
@@ -68,11 +68,11 @@ internal static class Setup
                     // rather than skipped, so a bad package never installs partially.
                     if (relative.Length == 0 || relative.Contains("..") || relative.Contains(":") || relative.StartsWith("/", StringComparison.Ordinal))
                         throw new InvalidOperationException("Ungültiger Dateiname im Installationspaket.");
-                    string destination = Path.GetFullPath(Path.Combine(separator, relative.Replace('/', Path.DirectorySeparatorChar)));
+                    string destination = Path.GetFullPath(Path.Combine(rootPrefix, relative.Replace('/', Path.DirectorySeparatorChar)));
                     // Second guard after normalization: the resolved path must still lie under the
                     // root, whose trailing separator keeps a sibling such as "GarneRia-Companion2"
                     // from matching.
-                    if (!destination.StartsWith(separator, StringComparison.OrdinalIgnoreCase))
+                    if (!destination.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("Ungültiger Zielpfad.");
                     Directory.CreateDirectory(Path.GetDirectoryName(destination));
                     using (Stream source = entry.Open())
